@@ -501,10 +501,10 @@ namespace BriviZa
 						Autopatcher.SetLocalVersion("Version", currentVersion);
 						LabelLocalVersion.Content = currentVersion;
 						Handler.LocalVersion = currentVersion;
-						Log.Write($"[INFO] Installing patch version {Handler.NextVersion}");
 						PB_lbl.Content = "Updating...";
-						PrepareNextVersion(true, true);
-						CompareVersions(Handler.NextVersion, Handler.RemoteVersion);
+						PrepareNextVersion(true, false);
+						Log.Write($"[INFO] Installing patch version {Handler.NextVersion}");
+						CompareVersions(Handler.LocalVersion, Handler.NextVersion);
 					}
 
 					else

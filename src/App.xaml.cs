@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace BriviZa
+{
+	public partial class App : Application
+	{
+	}
+}
