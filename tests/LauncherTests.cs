@@ -12,7 +12,7 @@ namespace BriviZa.Tests
 {
 	public class LauncherTests : IDisposable
 	{
-		private static readonly string ServerDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "stubs", "server");
+		private static readonly string RepoDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..");
 
 		public LauncherTests()
 		{
@@ -27,7 +27,7 @@ namespace BriviZa.Tests
 
 		private static string ServerUrl(string file)
 		{
-			return new Uri(Path.GetFullPath(Path.Combine(ServerDir, file))).AbsoluteUri;
+			return new Uri(Path.GetFullPath(Path.Combine(RepoDir, "stubs", "server", file))).AbsoluteUri;
 		}
 
 		[Fact]
@@ -56,7 +56,7 @@ namespace BriviZa.Tests
 		[Fact]
 		public void LocalConfigIsReadAndWrittenValuesReadBack()
 		{
-			File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "src", "OBSAFEN_Launcher_Config.xml"), Handler.GameDir + "OBSAFEN_Launcher_Config.xml");
+			File.Copy(Path.Combine(RepoDir, "src", "OBSAFEN_Launcher_Config.xml"), Handler.GameDir + "OBSAFEN_Launcher_Config.xml");
 
 			Assert.True(ConfigManager.ReadLocalConfig(Handler.GameDir + "OBSAFEN_Launcher_Config.xml"));
 			Assert.Equal("http://127.0.0.1:8080/launcher.xml", Handler.RemoteConfigUrl);
