@@ -340,7 +340,9 @@ namespace BriviZa
 
 			if (Handler.SkipDownload)
 			{
+				Handler.IsDownloading = false;
 				PostLegacyDownload(remoteVersion, downloadPath, hash);
+				return;
 			}
 
 			try
@@ -406,7 +408,7 @@ namespace BriviZa
 					Application.Current.Shutdown();
 					return;
 				}
-				catch (AggregateException ae)
+				catch (Exception) when (hashsumTask.Exception is AggregateException ae)
 				{
 					foreach (var e in ae.InnerExceptions)
 					{
@@ -419,7 +421,7 @@ namespace BriviZa
 				var extractTask = Task.Factory.StartNew(() => TryExtract(filePath, Handler.GameDir, true));
 
 				try { await extractTask; }
-				catch (AggregateException ae)
+				catch (Exception) when (extractTask.Exception is AggregateException ae)
 				{
 					foreach (var e in ae.InnerExceptions)
 					{
@@ -432,7 +434,7 @@ namespace BriviZa
 				var postPatchTask = Task.Factory.StartNew(() => Handler.CleanupFiles(Handler.PatchCleanup));
 
 				try { await postPatchTask; }
-				catch (AggregateException ae)
+				catch (Exception) when (postPatchTask.Exception is AggregateException ae)
 				{
 					foreach (var e in ae.InnerExceptions)
 					{
@@ -454,7 +456,7 @@ namespace BriviZa
 					var preInstallTask = Task.Factory.StartNew(() => PrepareNextVersion(true, false));
 
 					try { await preInstallTask; }
-					catch (AggregateException ae)
+					catch (Exception) when (preInstallTask.Exception is AggregateException ae)
 					{
 						foreach (var e in ae.InnerExceptions)
 						{
@@ -591,7 +593,7 @@ namespace BriviZa
 						FileName = Handler.GameDir + "OBSAFEN_Launcher.log"
 					}
 				}.Start();
-				Close();
+				Dispatcher.Invoke(Close);
 			}
 
 			catch (Exception xAll)
@@ -666,6 +668,7 @@ namespace BriviZa
 				Log.Write($"[ERROR] while starting game:" + "\n" + "{0}", xAll);
 
 				Close();
+				return;
 			}
 
 			Log.Write($"[INFO] Game at {Handler.GameDir}{"OBSAFEN.exe"} started.");
