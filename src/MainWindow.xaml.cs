@@ -34,8 +34,7 @@ namespace BriviZa
 
 				if (File.Exists(Handler.GameDir + "OBSAFEN_Launcher.log"))
 				{
-					FileInfo fi = new FileInfo(Handler.GameDir + "OBSAFEN_Launcher.log");
-					fi.Delete();
+					File.Delete(Handler.GameDir + "OBSAFEN_Launcher.log");
 				}
 
 				Log.Write($"[INFO] Initializing....");
@@ -268,9 +267,7 @@ namespace BriviZa
 					throw new FileNotFoundException();
 				}
 
-				var fileVerString = nextVer;
-				fileVerString = fileVerString.Replace(".", "_");
-				Handler.PatchName = "patch_" + fileVerString + ".zip";
+				Handler.PatchName = "patch_" + nextVer.Replace(".", "_") + ".zip";
 
 				if (nextVer == Handler.RemoteVersion)
 				{
@@ -389,14 +386,13 @@ namespace BriviZa
 		{
 			Log.Write($"[INFO] Successfully downloaded files for version {currentVersion}...");
 
-			var filePath = downloadPath;
-			var fileLoc = new FileInfo(filePath);
+			var fileLoc = new FileInfo(downloadPath);
 
 			if (fileLoc.Exists)
 			{
 				PB_lbl.Content = "Verifying...";
 
-				var hashsumTask = Task.Factory.StartNew(() => ChecksumHandler(filePath, hash));
+				var hashsumTask = Task.Factory.StartNew(() => ChecksumHandler(downloadPath, hash));
 
 				try { await hashsumTask; }
 				catch (InvalidDataException)
@@ -418,7 +414,7 @@ namespace BriviZa
 
 				PB_lbl.Content = "Installing...";
 
-				var extractTask = Task.Factory.StartNew(() => TryExtract(filePath, Handler.GameDir, true));
+				var extractTask = Task.Factory.StartNew(() => TryExtract(downloadPath, Handler.GameDir, true));
 
 				try { await extractTask; }
 				catch (Exception) when (extractTask.Exception is AggregateException ae)
@@ -671,7 +667,7 @@ namespace BriviZa
 				return;
 			}
 
-			Log.Write($"[INFO] Game at {Handler.GameDir}{"OBSAFEN.exe"} started.");
+			Log.Write($"[INFO] Game at {Handler.GameDir}OBSAFEN.exe started.");
 
 			Application.Current.Shutdown();
 		}
@@ -946,7 +942,7 @@ namespace BriviZa
 
 		private void BtnMarkingsFolderClick(object sender, RoutedEventArgs e)
 		{
-			string markingsDir = Handler.GameDir + $"{"Custom"}";
+			string markingsDir = Handler.GameDir + "Custom";
 
 			if (!Directory.Exists(markingsDir))
 			{
