@@ -39,17 +39,17 @@ namespace BriviZa
 
 				Log.Write($"[INFO] Initializing....");
 
-				var osID = (int)System.Environment.OSVersion.Platform;
-				var osBuild = System.Environment.OSVersion.Version.Build;
+				var osID = OSVersion.Platform;
+				var osBuild = OSVersion.Version.Build;
 
-				if ((osBuild< 9200 && osID== 2)|| ((osBuild< 9200) && osID== 6))
+				if ((osBuild < 9200 && osID == PlatformID.Win32NT) || (osBuild < 9200 && osID == PlatformID.MacOSX))
 				{
 					Log.Write($"[INFO] Starting in legacy mode...");
 					Handler.IsLegacy = true;
 				}
 
 				Log.Write($"[INFO] Starting application in {Handler.GameDir}");
-				Log.Write($"[INFO] The current operating System identifier is {osID} and the build number is {osBuild}");
+				Log.Write($"[INFO] The current operating System identifier is {(int)osID} and the build number is {osBuild}");
 
 				if (!Autopatcher.GetLocalVersion())
 				{
