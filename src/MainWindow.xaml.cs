@@ -323,14 +323,14 @@ namespace BriviZa
 				throw;
 			}
 		}
-		private void ProcessLegacyDownload(string remoteVersion, string rFileIn, string downloadPath, string hash)
+		private void ProcessLegacyDownload(string remoteVersion, string fileUrl, string downloadPath, string hash)
 		{
 			ServicePointManager.Expect100Continue = true;
 			ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 			ServicePointManager.ServerCertificateValidationCallback =
 				(s, cert, chain, sslPolicyErrors) => sslPolicyErrors == SslPolicyErrors.None;
 
-			var uri = new Uri(rFileIn);
+			var uri = new Uri(fileUrl);
 			WebClient dlClient = new WebClient();
 
 			Handler.IsDownloading = true;
@@ -553,7 +553,7 @@ namespace BriviZa
 		private void TryExtract(string zipPath, string extractPath, bool overwrite)
 		{
 			var extracted = false;
-			short number = 0;
+			short attempts = 0;
 			try
 			{
 				do
@@ -569,12 +569,12 @@ namespace BriviZa
 								"Failed to extract files", MessageBoxButton.OK, MessageBoxImage.Exclamation);
 						}
 
-						if (number == 3)
+						if (attempts == 3)
 							throw new IOException("Failed to extract files to target directory");
 
-						number++;
+						attempts++;
 					}
-				} while (extracted == false && number <= 3);
+				} while (extracted == false && attempts <= 3);
 			}
 			catch (IOException ioExc)
 			{
